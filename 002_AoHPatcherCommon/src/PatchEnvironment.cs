@@ -21,7 +21,7 @@ namespace AoHPatcher.Common
             string installDir = string.Empty;
             try
             {
-                installDir = (Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).Replace(@"file:\", "");
+                installDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             }
             catch
             {
