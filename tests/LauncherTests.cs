@@ -19,7 +19,8 @@ namespace AoHPatcher.Tests
             string install = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(install);
             foreach (string file in Directory.GetFiles(built))
-                File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
+                if (!File.Exists(Path.Combine(Served, Path.GetFileName(file))))
+                    File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
 
             var serverStart = new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "content_server.py") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process server = Process.Start(serverStart))

@@ -63,6 +63,7 @@ namespace DrataRen.WindowsPatcher.Launcher
             if (String.IsNullOrEmpty(_installationDirectory)) {
                 MessageBox.Show("Unrecoverable error locating install directory.  Please try downloading and reinstalling Arena of Heroes at http://www.game-host.example.", "Okay", MessageBoxButtons.OK);
                 Close();
+                return;
             }
 
             try {
@@ -74,6 +75,7 @@ namespace DrataRen.WindowsPatcher.Launcher
             catch (Exception ex) {
                 MessageBox.Show("Unrecoverable error locating install directory.  Please try downloading and reinstalling Arena of Heroes at http://www.game-host.example (" + ex.Message + ".)", "Arena of Heroes Install Directory Not Found!", MessageBoxButtons.OK);
                 Close();
+                return;
             }
              
             if (File.Exists(_installationDirectory + @"\AoHPatcher.exe")) {
@@ -91,17 +93,17 @@ namespace DrataRen.WindowsPatcher.Launcher
         {
             if (LocalManifest.Version != RemoteManifest.Version) {
                 label1.Text = "New Patcher Available!  Updating (May take several minutes)...";
-                PatchFile("AoHPatcher.exe");
-                PatchFile("Ionic.Zip.dll");
-                RemoteManifest.WriteManifestFileToDisk(_installationDirectory + @"\PatcherManifest.txt");
-                label1.Text = "Patcher Updated!  Launching..";
+                if (PatchFile("AoHPatcher.exe") && PatchFile("Ionic.Zip.dll")) {
+                    RemoteManifest.WriteManifestFileToDisk(_installationDirectory + @"\PatcherManifest.txt");
+                    label1.Text = "Patcher Updated!  Launching..";
+                }
             } else {
                 label1.Text = "Launching Arena of Heroes..";
             }
 
         }
 
-        protected void PatchFile(string filename)
+        protected bool PatchFile(string filename)
         {
             WebClient client = new WebClient();
             try {
@@ -122,10 +124,12 @@ namespace DrataRen.WindowsPatcher.Launcher
             } catch (Exception ex) {
                 if (ex.InnerException != null && ex.InnerException.Message.Contains("being used by another process.")) {
                     MessageBox.Show("Arena of Heroes and Arena of Heroes Patcher already open.  Please close all instances of Arena of Heroes and try again.");
+                    return false;
                 } else {
                     throw ex;
                 }
             }
+            return true;
         }
 
         #endregion

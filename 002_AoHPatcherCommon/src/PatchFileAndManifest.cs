@@ -177,7 +177,7 @@ namespace AoHPatcher.Common
         {
             byte[] retVal;
 
-            using (FileStream file = new FileStream(fileName, FileMode.Open))
+            using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 MD5 md5 = new MD5CryptoServiceProvider();
                 retVal = md5.ComputeHash(file);
