@@ -15,7 +15,7 @@ namespace AoHPatcher.Tests
         [Fact]
         public void LauncherUpdatesThePatcherFromTheServerThenStartsIt()
         {
-            string built = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("001_DrataRenWindowsPatcherLauncher", "bin"));
+            string built = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("DrataRen.WindowsPatcher.Launcher", "bin"));
             string install = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(install);
             foreach (string file in Directory.GetFiles(built))
