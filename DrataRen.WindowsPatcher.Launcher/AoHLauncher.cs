@@ -29,7 +29,7 @@ namespace DrataRen.WindowsPatcher.Launcher
         public Manifest LocalManifest {
             get {
                 if (_localManifest == null) {
-                    _localManifest = Manifest.LoadFromFile(_installationDirectory + @"\PatcherManifest.txt");
+                    _localManifest = Manifest.LoadFromFile(_installationDirectory + @"\" + Manifest.AoHLauncherManifestName);
                 }
                 return _localManifest;
             }
@@ -92,13 +92,13 @@ namespace DrataRen.WindowsPatcher.Launcher
         private void CheckAndUpdatePatcher()
         {
             if (LocalManifest.Version != RemoteManifest.Version) {
-                label1.Text = "New Patcher Available!  Updating (May take several minutes)...";
+                statusLabel.Text = "New Patcher Available!  Updating (May take several minutes)...";
                 if (PatchFile("AoHPatcher.exe") && PatchFile("Ionic.Zip.dll")) {
-                    RemoteManifest.WriteManifestFileToDisk(_installationDirectory + @"\PatcherManifest.txt");
-                    label1.Text = "Patcher Updated!  Launching..";
+                    RemoteManifest.WriteManifestFileToDisk(_installationDirectory + @"\" + Manifest.AoHLauncherManifestName);
+                    statusLabel.Text = "Patcher Updated!  Launching..";
                 }
             } else {
-                label1.Text = "Launching Arena of Heroes..";
+                statusLabel.Text = "Launching Arena of Heroes..";
             }
 
         }
@@ -116,8 +116,7 @@ namespace DrataRen.WindowsPatcher.Launcher
                     Directory.CreateDirectory(directoryPath);
                 }
 
-                if (String.IsNullOrEmpty(filename)) {
-                } else {
+                if (!String.IsNullOrEmpty(filename)) {
                     Console.WriteLine("Getting {0}/{1}, writing to {2}", fromUriString, filename, newFilePath);
                     client.DownloadFile(new Uri(fileUri), newFilePath);
                 }
@@ -137,7 +136,7 @@ namespace DrataRen.WindowsPatcher.Launcher
         #region Form Items
 
         private System.ComponentModel.IContainer components;
-        private Label label1;
+        private Label statusLabel;
 
         #endregion // Form Items
 
@@ -158,18 +157,18 @@ namespace DrataRen.WindowsPatcher.Launcher
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AoHLauncher));
-            this.label1 = new System.Windows.Forms.Label();
+            this.statusLabel = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
-            // label1
+            // statusLabel
             // 
-            this.label1.AutoSize = true;
-            this.label1.ForeColor = System.Drawing.Color.WhiteSmoke;
-            this.label1.Location = new System.Drawing.Point(12, 6);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(141, 13);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Checking For New Patcher..";
+            this.statusLabel.AutoSize = true;
+            this.statusLabel.ForeColor = System.Drawing.Color.WhiteSmoke;
+            this.statusLabel.Location = new System.Drawing.Point(12, 6);
+            this.statusLabel.Name = "statusLabel";
+            this.statusLabel.Size = new System.Drawing.Size(141, 13);
+            this.statusLabel.TabIndex = 0;
+            this.statusLabel.Text = "Checking For New Patcher..";
             // 
             // AoHLauncher
             // 
@@ -177,7 +176,7 @@ namespace DrataRen.WindowsPatcher.Launcher
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.BackColor = System.Drawing.Color.DimGray;
             this.ClientSize = new System.Drawing.Size(393, 25);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.statusLabel);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "AoHLauncher";
             this.Text = "Arena of Heroes - Launcher";
