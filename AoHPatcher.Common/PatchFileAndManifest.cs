@@ -58,8 +58,8 @@ namespace AoHPatcher.Common
 
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-                HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
+                WebRequest req = WebRequest.Create(url);
+                WebResponse resp = req.GetResponse();
 
                 string results;
 
@@ -91,15 +91,15 @@ namespace AoHPatcher.Common
             }
 
             //Header = version, [x.x..], [# of files]
-            string[] line = lines[0].Split(new char[] { ',' });
+            string[] header = lines[0].Split(new char[] { ',' });
 
-            if (line.Length != 3 || line[0] != "version")
+            if (header.Length != 3 || header[0] != "version")
             {
                 Console.WriteLine("Invalid manifest file - Header information is missing or invalid");
                 return;
             }
 
-            manifest.Version = line[1];
+            manifest.Version = header[1];
 
             //Line Items: file, [filepath], [md5 hash]
             if (lines.Length > 1)
@@ -143,13 +143,13 @@ namespace AoHPatcher.Common
 
             for (int x = 0; x < files.Length; x++)
             {
-                ManifestFile rb = new ManifestFile()
+                ManifestFile manifestFile = new ManifestFile()
                 {
                     FilePath = files[x].Replace(rootPath, string.Empty),
                     Md5Hash = GetMd5HashFromFile(files[x])
                 };
 
-                manifest.AddFile(rb);
+                manifest.AddFile(manifestFile);
             }
 
             return manifest;
@@ -165,9 +165,9 @@ namespace AoHPatcher.Common
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("version,{0},{1} files{2}", Version, Files.Count, Environment.NewLine);
 
-            foreach (ManifestFile rb in Files.Values)
+            foreach (ManifestFile manifestFile in Files.Values)
             {
-                sb.AppendFormat("file,{0},{1}{2}", rb.FilePath, rb.Md5Hash, Environment.NewLine);
+                sb.AppendFormat("file,{0},{1}{2}", manifestFile.FilePath, manifestFile.Md5Hash, Environment.NewLine);
             }
 
             File.WriteAllText(filename, sb.ToString());
